@@ -215,7 +215,7 @@ public class DogGameNetworkManager : NetworkManager
         PlayerMove playerMove = player.GetComponent<PlayerMove>();
         if (playerMove != null)
         {
-            playerMove.NetworkplayerId = (uint)conn.connectionId;
+            playerMove.playerId = (uint)conn.connectionId;
         }
 
         // Add player to game
