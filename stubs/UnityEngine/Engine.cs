@@ -174,7 +174,7 @@ namespace UnityEngine
         }
 
         static List<MonoBehaviour> Behaviours() =>
-            objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.enabled && b != null).ToList();
+            objects.ToList().SelectMany(o => o.components.OfType<MonoBehaviour>()).Where(b => b.enabled).ToList();
 
         internal static void Wake(Component component)
         {

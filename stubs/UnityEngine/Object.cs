@@ -48,7 +48,7 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
-            Engine.objects.SelectMany(o => o.components).OfType<T>().Where(c => c != null).ToArray();
+            Engine.objects.SelectMany(o => o.components).OfType<T>().ToArray();
     }
 
     public class GameObject : Object
