@@ -88,7 +88,7 @@ namespace Mirror
             UnityEngine.Object.Destroy(obj);
         }
 
-        // Server and client stopped, as after a host stops (and between tests).
+        // Server and client stopped, as after a host stops.
         internal static void Reset()
         {
             active = NetworkClient.active = NetworkClient.ready = false;
@@ -96,7 +96,6 @@ namespace Mirror
             NetworkClient.spawned.Clear();
             connections.Clear();
             lastNetId = 0;
-            NetworkManager.singleton = null;
         }
     }
 

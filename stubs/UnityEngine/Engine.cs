@@ -114,6 +114,7 @@ namespace UnityEngine
             frameCount = 0;
             Time.time = 0;
             Mirror.NetworkServer.Reset();
+            Mirror.NetworkManager.singleton = null;
         }
 
         static void ReadKeys()
