@@ -172,6 +172,20 @@ public class PlayTests : SceneTest
     }
 
     [Fact]
+    public void With_no_grass_in_reach_the_dog_drops_the_ball_where_it_stands()
+    {
+        Host();
+        Throw();
+        player.enabled = false;
+        StepUntil(() => dog.currentState == DogAI.DogState.Returning, 30);
+        Fill(player.transform.position, 20, Water); // no grass within 15 tiles of the dog when it reaches its owner
+
+        StepUntil(() => log.ToString().Contains("DogAI: Dog dropping ball"), 10);
+        Assert.Equal(DogAI.DogState.Wait, dog.currentState);
+        Assert.False(player.GetHasThrown());
+    }
+
+    [Fact]
     public void Escape_ends_the_game_and_the_host_removes_the_player_and_its_ball()
     {
         Host();

@@ -612,8 +612,12 @@ void HandlePlay()
         {
             Debug.LogError("DogAI: EMERGENCY - Attempted to drop ball in water! Finding grass tile...");
             FindNearestGrassTile();
-            currentState = DogState.FindingDropSpot;
-            return;
+            // With no grass in reach, FindNearestGrassTile drops at the current position
+            if (dropTarget != (Vector2)transform.position)
+            {
+                currentState = DogState.FindingDropSpot;
+                return;
+            }
         }
         
         Debug.Log("DogAI: Safety check passed - dropping ball on land");
