@@ -38,16 +38,20 @@ public class StartupTests : SceneTest
             "Client picked up ball and attached to Player(Clone)", "Ball spawned and assigned to player 0", "DogAI: Found owner! Player(Clone)" },
         new[] { "Set port to", "spawning at origin", "Error:" })]
     [InlineData("-batchmode -server -port 9000", "Generated map with 5 lakes",
-        new[] { "Headless server detected - starting server automatically", "Dog Game Server Started", "Warning: Server already started.", "Set port to 9000" },
+        new[] { "Headless server detected - starting server automatically", "Dog Game Server Started", "Set port to 9000", "Warning: Server already started." },
         new[] { "Dog Game Client Started", "spawned at" })]
     [InlineData("-client localhost", "Client waiting for map data",
         new[] { "Connecting to localhost", "Dog Game Client Started" },
         new[] { "Dog Game Server Started", "Error:" })]
+    [InlineData("-client -port 9000", "Client waiting for map data",
+        new[] { "Set port to 9000", "Dog Game Client Started" },
+        new[] { "Connecting to", "Error:" })]
     public void The_command_line_starts_the_game(string arguments, string waitFor, string[] expected, string[] absent)
     {
         string output = RunExample(arguments, waitFor);
         Assert.Contains(waitFor, output);
-        foreach (var line in expected) Assert.Contains(line, output);
+        int at = 0;
+        foreach (var line in expected) Assert.True((at = output.IndexOf(line, at)) >= 0, $"missing or out of order: {line}");
         foreach (var line in absent) Assert.DoesNotContain(line, output);
     }
 

@@ -6,29 +6,30 @@ public class CommandLineArgs : MonoBehaviour
     void Start()
     {
         string[] args = System.Environment.GetCommandLineArgs();
+        System.Action start = null; // networking starts once every argument, the port too, is read
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "-server")
             {
                 Debug.Log("Starting as dedicated server from command line");
-                NetworkManager.singleton.StartServer();
+                start += NetworkManager.singleton.StartServer;
             }
             else if (args[i] == "-host")
             {
                 Debug.Log("Starting as host from command line");
-                NetworkManager.singleton.StartHost();
+                start += NetworkManager.singleton.StartHost;
             }
             else if (args[i] == "-client")
             {
                 Debug.Log("Starting as client from command line");
                 // Next arg might be the server address
-                if (i + 1 < args.Length)
+                if (i + 1 < args.Length && !args[i + 1].StartsWith("-"))
                 {
                     string address = args[i + 1];
                     NetworkManager.singleton.networkAddress = address;
                     Debug.Log($"Connecting to {address}");
                 }
-                NetworkManager.singleton.StartClient();
+                start += NetworkManager.singleton.StartClient;
             }
             else if (args[i] == "-port" && i + 1 < args.Length)
             {
@@ -45,5 +46,6 @@ public class CommandLineArgs : MonoBehaviour
                 Debug.Log("Running in batch mode");
             }
         }
+        start?.Invoke();
     }
 }
