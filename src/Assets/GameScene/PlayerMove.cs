@@ -380,16 +380,17 @@ public class PlayerMove : NetworkBehaviour
                 return;
             }
             
+            GameObject ball = null;
             try
             {
-                myBall = Instantiate(ballPrefab, transform.position, Quaternion.identity);
+                ball = Instantiate(ballPrefab, transform.position, Quaternion.identity);
                 
                 // Verify the ball has the required BallController component
-                BallController ballController = myBall.GetComponent<BallController>();
+                BallController ballController = ball.GetComponent<BallController>();
                 if (ballController == null)
                 {
                     Debug.LogError("PlayerMove: Ball prefab missing BallController component!");
-                    DestroyImmediate(myBall);
+                    DestroyImmediate(ball);
                     myBall = null;
                     return;
                 }
@@ -398,7 +399,8 @@ public class PlayerMove : NetworkBehaviour
                 ballController.SetOwner(netId);
                 
                 // Spawn on server with owner connection
-                NetworkServer.Spawn(myBall, netIdentity.connectionToClient);
+                NetworkServer.Spawn(ball, netIdentity.connectionToClient);
+                myBall = ball; // Set the synced reference once the ball has a network ID
                 ballController.PickUp(transform);
                 hasThrown = false;
                 Debug.Log("PlayerMove: Ball spawned and picked up successfully");
@@ -406,9 +408,9 @@ public class PlayerMove : NetworkBehaviour
             catch (System.Exception e)
             {
                 Debug.LogError($"PlayerMove: Error spawning ball: {e.Message}");
-                if (myBall != null)
+                if (ball != null)
                 {
-                    DestroyImmediate(myBall);
+                    DestroyImmediate(ball);
                     myBall = null;
                 }
             }
