@@ -18,6 +18,7 @@ public class NetworkMapGenerator : NetworkBehaviour
 
     private Tilemap tilemap;
     private TilemapRenderer tilemapRenderer;
+    private List<Vector3Int> waterCells = new List<Vector3Int>(); // Lake cells, sent to clients
 
     void Start()
     {
@@ -93,7 +94,7 @@ public class NetworkMapGenerator : NetworkBehaviour
             GenerateLake(lakeCenter, lakeSize);
         }
 
-        RpcSendMapData();
+        RpcSendMapData(waterCells.ToArray());
         Debug.Log($"NetworkMapGenerator: Generated map with {lakeCount} lakes");
     }
 
@@ -114,6 +115,7 @@ public class NetworkMapGenerator : NetworkBehaviour
 
             // Set water tile
             tilemap.SetTile(cellPosition, waterTile);
+            waterCells.Add(cellPosition);
             count++;
 
             // Spread to neighbors with 60% chance (creates blob-like lakes)
@@ -137,10 +139,19 @@ public class NetworkMapGenerator : NetworkBehaviour
     }
 
     [ClientRpc]
-    void RpcSendMapData()
+    void RpcSendMapData(Vector3Int[] lakeCells)
     {
         if (tilemap != null)
         {
+            // A remote client lays the server's map: grass over the map area, water in the lake cells
+            if (!isServer)
+            {
+                for (int x = -mapWidth / 2; x < mapWidth / 2; x++)
+                    for (int y = -mapHeight / 2; y < mapHeight / 2; y++)
+                        tilemap.SetTile(new Vector3Int(x, y, 0), grassTile);
+                foreach (Vector3Int cell in lakeCells)
+                    tilemap.SetTile(cell, waterTile);
+            }
             tilemap.CompressBounds();
             // Force a render update
             if (tilemapRenderer != null)

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using Mirror;
 using UnityEngine;
 using UnityEngine.Tilemaps;
@@ -37,5 +38,23 @@ public class MapTests : SceneTest
         Assert.Equal(10000, water + cells.Count(t => t == Grass));
         Assert.InRange(water, 1, 5 * 29);
         Assert.Contains("NetworkMapGenerator: Generated map with 5 lakes", log.ToString());
+    }
+
+    [Fact]
+    public void A_client_lays_the_map_that_the_server_sends()
+    {
+        Engine.LoadScene();
+        NetworkManager.singleton.StartClient();
+        Engine.Step();
+        Assert.Null(Map.GetTile(new Vector3Int(0, 0, 0)));
+
+        // Mirror delivers the server's RpcSendMapData call to the client's NetworkMapGenerator.
+        var generator = GameObject.Find("Map").GetComponent<NetworkMapGenerator>();
+        typeof(NetworkMapGenerator).GetMethod("RpcSendMapData", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(generator, new object[] { new[] { new Vector3Int(3, 4, 0) } });
+
+        var cells = (from x in Enumerable.Range(-50, 100) from y in Enumerable.Range(-50, 100) select Map.GetTile(new Vector3Int(x, y, 0))).ToList();
+        Assert.Equal(9999, cells.Count(t => t == Grass));
+        Assert.Equal(Water, Map.GetTile(new Vector3Int(3, 4, 0)));
     }
 }
