@@ -19,6 +19,7 @@ public class PlayTests : SceneTest
         player = GameObject.FindGameObjectsWithTag("Player")[0].GetComponent<PlayerMove>();
         StepUntil(() => player.GetMyDog() != null, 2);
         dog = player.GetMyDog();
+        dog.playChance = 0; // before its Start: the dog plays only where a test asks it to
         ball = player.GetMyBall();
     }
 
