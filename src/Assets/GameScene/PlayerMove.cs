@@ -391,7 +391,6 @@ public class PlayerMove : NetworkBehaviour
                 {
                     Debug.LogError("PlayerMove: Ball prefab missing BallController component!");
                     DestroyImmediate(ball);
-                    myBall = null;
                     return;
                 }
                 
