@@ -268,7 +268,7 @@ public class DogGameNetworkManager : NetworkManager
                         // Check if there's a tile at this position
                         UnityEngine.Tilemaps.TileBase tile = tilemap.GetTile(cellPosition);
 
-                        if (tile == (UnityEngine.Tilemaps.TileBase)grassTile)
+                        if (tile == grassTile)
                         {
                             // Found a valid spawn position! Convert cell back to world position
                             UnityEngine.Vector3 spawnPos = tilemap.CellToWorld(cellPosition);
@@ -490,7 +490,7 @@ public class DogGameNetworkManager : NetworkManager
 
                             // Check if there's a grass tile at this position
                             UnityEngine.Tilemaps.TileBase tile = tilemap.GetTile(checkPos);
-                            if (tile == (UnityEngine.Tilemaps.TileBase)grassTile)
+                            if (tile == grassTile)
                             {
                                 // Found a grass position! Convert cell back to world position
                                 UnityEngine.Vector3 spawnPos = tilemap.CellToWorld(checkPos);
