@@ -460,16 +460,15 @@ void HandlePlay()
         
         if (distance < 1f)
         {
-            BallController ballCtrl = targetBall.GetComponent<BallController>();
-            if (ballCtrl != null)
+            if (ballController != null)
             {
                 Debug.Log($"DogAI: Dog attempting to pick up ball at distance {distance:F2}");
-                Debug.Log($"DogAI: Ball can be caught: {ballCtrl.CanBeCaught()}");
+                Debug.Log($"DogAI: Ball can be caught: {ballController.CanBeCaught()}");
                 
-                if (ballCtrl.CanBeCaught())
+                if (ballController.CanBeCaught())
                 {
                     Debug.Log("DogAI: Dog picking up ball");
-                    ballCtrl.PickUp(transform);
+                    ballController.PickUp(transform);
                     currentState = DogState.Returning;
                     isMoving = false;
                 }
